@@ -212,7 +212,7 @@ namespace AutoUpdate
                     }//上传文件不存在，异常后重新下载
                     else
                     {
-                        fs = new FileStream(newFileName, FileMode.OpenOrCreate);
+                        fs = new FileStream(newFileName, FileMode.Append);
                         byte[] fstream = UpdateServer.DownLoadStream(fpath, fname, fcurlength, Length);
                         while (fstream != null)
                         {
