@@ -5,6 +5,10 @@ using System.Linq;
 using GadgetLyric;
 using Xunit;
 
+// The lyric timer ticks every 100 ms on the thread pool: the update tests, run beside it, would
+// starve it and let ticks pile up.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GadgetTests
 {
     public class LyricTests : IDisposable
@@ -13,7 +17,7 @@ namespace GadgetTests
         readonly BlockingCollection<int> commands = new BlockingCollection<int>();
         readonly BlockingCollection<(int start, string text, int length, int index)> lines = new BlockingCollection<(int, string, int, int)>();
         readonly string file = Path.GetTempFileName();
-        const string Song = "[00:00.20]one\n[00:00.50]two\n[00:01.50]three\n[00:01.80]four\n";
+        const string Song = "[00:00.20]one\n[00:00.50]two\n[00:01.80]three\n[00:02.00]four\n";
 
         public LyricTests()
         {
@@ -64,7 +68,7 @@ namespace GadgetTests
             Load(Song);
             lyric.Play();
             Assert.Equal((20, "one", 30, 0), NextLine());
-            Assert.Equal((50, "two", 100, 1), NextLine());
+            Assert.Equal((50, "two", 130, 1), NextLine());
             lyric.Pause();
             Assert.False(lines.TryTake(out _, 1500));
             lyric.Stop();
@@ -77,7 +81,7 @@ namespace GadgetTests
         {
             Load(Song);
             lyric.SetTime(60);
-            Assert.Equal((150, "three", 30, 2), NextLine());
+            Assert.Equal((180, "three", 20, 2), NextLine());
         }
     }
 }
