@@ -37,9 +37,9 @@ namespace GadgetTests
             Assert.True(lyric.LoadLyric(file));
         }
 
-        (int start, string text, int length, int index) NextLine(int milliseconds = 3000)
+        (int start, string text, int length, int index) NextLine()
         {
-            Assert.True(lines.TryTake(out var line, milliseconds), "no line raised");
+            Assert.True(lines.TryTake(out var line, 3000), "no line raised");
             return line;
         }
 

@@ -12,7 +12,7 @@ using Xunit;
 namespace GadgetTests
 {
     // Starts the update server stand-in on the port that App.config names, on a releases folder of
-    // App 1.0 and 1.1 (two files, one in a subfolder) and Big 2.0 (one large file).
+    // App 1.1 (two files, one in a subfolder) and Big 2.0 (one large file).
     public class UpdateServer : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "gadget-tests-" + Guid.NewGuid().ToString("N"));
@@ -22,7 +22,6 @@ namespace GadgetTests
         public UpdateServer()
         {
             var random = new Random(7);
-            Write(Path.Combine(Root, "releases", "App", "1.0", "main.bin"), "old main");
             Write(Path.Combine(Release, "main.bin"), new byte[3000].Select(_ => (byte)random.Next(256)).ToArray());
             Write(Path.Combine(Release, "sub", "data.txt"), "new data");
             Write(Path.Combine(Root, "releases", "Big", "2.0", "big.bin"), new byte[1 << 20]);
