@@ -205,7 +205,7 @@ namespace AutoUpdate
                             }
                             fstream = UpdateServer.DownLoadStream(fpath, fname, fcurlength, Length);
                         }
-                        bw.Close();
+                        bw?.Close();
                         fs.Close();
                         node.ChildNodes[4].InnerXml = "true";
                         doc.Save(filename);
@@ -265,7 +265,7 @@ namespace AutoUpdate
                             }
                             fstream = UpdateServer.DownLoadStream(fpath, fname, fcurlength, Length);
                         }
-                        bw.Close();
+                        bw?.Close();
                         fs.Close();
                         node.ChildNodes[4].InnerXml = "true";
                         doc.Save(filename);
@@ -410,10 +410,10 @@ namespace AutoUpdate
                         }
                         finally
                         {
-                            br.Close();
+                            br?.Close();
                             fs_old.Close();
-                            bw.Close();
-                            fs.Close();
+                            bw?.Close();
+                            fs?.Close();
                         }
                     }
                 }
@@ -524,8 +524,8 @@ namespace AutoUpdate
         {
             try
             {
-                bw.Close();
-                fs.Close();
+                bw?.Close();
+                fs?.Close();
                 thUpdate.Abort();
                 UpdateServer.Abort();
             }

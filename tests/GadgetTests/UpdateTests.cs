@@ -151,6 +151,21 @@ namespace GadgetTests
         }
 
         [Fact]
+        public void ReplaceFileThatCannotCreateAFileRestoresAndReturnsFalse()
+        {
+            string path = server.Install();
+            // A folder where the new data.txt goes makes its creation fail.
+            File.Delete(Path.Combine(path, "sub", "data.txt"));
+            Directory.CreateDirectory(Path.Combine(path, "sub", "data.txt"));
+            update.CheckVersion(path, "App", "1.0");
+            update.UpdateFile(path);
+            Assert.True(update.ValidateFile(path));
+
+            Assert.False(update.ReplaceFile(path));
+            Assert.Equal("old main", File.ReadAllText(Path.Combine(path, "main.bin")));
+        }
+
+        [Fact]
         public void CloseStopsARunningUpdate()
         {
             string path = server.Install();
