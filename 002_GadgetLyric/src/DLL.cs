@@ -162,7 +162,7 @@ namespace GadgetLyric
                                 string mm = matchTime.Value.Replace("[", "").Replace("]", "");//去掉时间的包含符号
                                 // Times are in hundredths of a second: "[01:02.50]" gives 1*6000 +
                                 // 2.5*100 = 6250.
-                                int startTime = Convert.ToInt32(mm.Split(':')[0]) * 6000 + (int)(Convert.ToSingle(mm.Split(':')[1]) * 100);//获取时间的数值
+                                int startTime = Convert.ToInt32(mm.Split(':')[0]) * 6000 + (int)(Convert.ToSingle(mm.Split(':')[1], System.Globalization.CultureInfo.InvariantCulture) * 100);//获取时间的数值
                                 // Text after the last ']' is shared by every time tag on the line,
                                 // so "[00:10][00:20]text" yields two entries.
                                 string lyric = line.Substring(line.LastIndexOf(']') + 1);//拿出歌词
@@ -236,14 +236,14 @@ namespace GadgetLyric
             for (int i = 0; i < Lyrics.Length - 1; i++)
             {
                 // SetTime sets Index to the first line starting after time; outside all ranges
-                // Index keeps its old value, and the timer restarts either way.
+                // Index keeps its old value, and the timer restarts whenever Play would start it.
                 if ((time >= Lyrics[i].StartTime) && (time < Lyrics[i + 1].StartTime))
                 {
                     Index = i + 1;
                     break;
                 }
             }
-            this.LyricTimer.Enabled = true;
+            this.LyricTimer.Enabled = Lyrics.Length > 1;
         }
     }
     public struct Lyric

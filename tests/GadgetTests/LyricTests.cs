@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GadgetLyric;
@@ -46,7 +47,17 @@ namespace GadgetTests
         [Fact]
         public void LoadLyricParsesSortsAndAddsEndEntries()
         {
-            Load("[ti:Title]\n[01:02.50]last\n[00:01.00][00:00.30]twice\n\n[00:00.60]mid\n");
+            // Times keep their dot under a culture whose decimal separator is a comma.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Load("[ti:Title]\n[01:02.50]last\n[00:01.00][00:00.30]twice\n\n[00:00.60]mid\n");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Equal(new[] { (30, "twice"), (60, "mid"), (100, "twice"), (6250, "last"), (49999, ""), (50000, "end") },
                 lyric.GetLyrics.Select(l => (l.StartTime, l.LyricText)));
             Assert.Equal(new[] { 200 }, commands.ToArray());
