@@ -102,8 +102,7 @@ namespace AutoUpdate
                     File.Delete(path + "\\update.xml");
                 }
             }
-            XmlDocument document;
-            document = new XmlDocument();
+            XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
             document.LoadXml(UpdateServer.CheckVersion(name, version));
 
@@ -426,7 +425,6 @@ namespace AutoUpdate
         {
             string backpath = path + "\\back\\";
             string filename = path + "\\update.xml";
-            string tmppath = path + "\\update\\";
             if (!File.Exists(filename))
             {
                 return;
@@ -471,7 +469,6 @@ namespace AutoUpdate
         {
             string backpath = path + "\\back\\";
             string filename = path + "\\update.xml";
-            string tmppath = path + "\\update\\";
             if (!File.Exists(filename))
             {
                 return;

@@ -132,8 +132,7 @@ namespace GadgetLyric
             {
                 // A missing file still returns true; this single placeholder leaves Play refusing
                 // to start.
-                Lyric[] errorLyrics = { new Lyric { StartTime = 0, LyricText = "没有搜索到相应的歌词!" } };
-                Lyrics = errorLyrics;
+                Lyrics = new Lyric[] { new Lyric { StartTime = 0, LyricText = "没有搜索到相应的歌词!" } };
                 this.RaiseCommand(203);
                 return true;
             }
